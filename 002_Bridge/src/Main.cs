@@ -1,0 +1,14 @@
+using System.Timers;
+
+namespace Bridge
+{
+    /// <summary>
+    /// Has no members and does nothing yet.
+    /// </summary>
+    class Main
+    {
+        public Main()
+        {
+        }
+    }
+}
