@@ -155,7 +155,7 @@ namespace Bridge
 				return currentTuneStepHz; // just leave the same
 		}
 
-		private Slice getSlice()
+		public Slice getSlice()
 		{
 			Radio radio = mainwin.radio;
 			if (radio == null) return null;
