@@ -124,7 +124,8 @@ namespace Bridge
         }
 
         /// <summary>
-        /// Connects the radio that the command line names, by serial or nickname, else the first found.
+        /// Connects the radio that the command line names, by serial or nickname; when it names none, the
+        /// first found.
         /// </summary>
         private void radioAdded(Radio found)
         {
