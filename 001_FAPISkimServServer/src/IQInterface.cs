@@ -101,10 +101,8 @@ namespace FlexEx
         /// </summary>
         public void SetRxFreq(int frequency, int receiver)
         {
-            if (radio == null) return;
-            foreach (Panadapter pan in radio.PanadapterList)
-                if (pan.DAXIQChannel == ReceiverChannel[receiver])
-                    pan.CenterFreq = frequency / 1e6;
+            Panadapter pan = radio == null ? null : radio.FindPanadapterByDAXIQChannel(ReceiverChannel[receiver]);
+            if (pan != null) pan.CenterFreq = frequency / 1e6;
         }
 
         private void cut(int rx, float[] data)

@@ -116,7 +116,7 @@ namespace Flex.Smoothlake.FlexLib
             return SliceList.Find(s => s.Index == index);
         }
 
-        internal Panadapter FindPanadapterByDAXIQChannel(int channel)
+        public Panadapter FindPanadapterByDAXIQChannel(int channel)
         {
             return PanadapterList.Find(p => p.DAXIQChannel == channel);
         }
