@@ -246,16 +246,12 @@ namespace Bridge
         /// </summary>
         private void spotTriggered(Spot spot, Panadapter pan)
         {
-            for (int slot = 0; slot < 4; slot++)
-            {
-                Slice slice = sliceOf(slot);
-                if (slice == null || slice.Panadapter != pan) continue;
-                bool split = spot.TXFrequency > 0 && Math.Abs(spot.TXFrequency - spot.RXFrequency) > 0.000001;
-                if (keepFocus) logger.BlockActivate = true;
-                logger.ClickTune(slot, modeOf(spot.Mode), spot.RXFrequency, split ? spot.TXFrequency : spot.RXFrequency,
-                    split ? Split.Yes : Split.No, spot.Callsign, spot.Spotter);
-                return;
-            }
+            int slot = pan.DAXIQChannel - 1;
+            if (slot < 0 || slot > 3 || getIQSlice(slot) < 0) return;
+            bool split = spot.TXFrequency > 0 && Math.Abs(spot.TXFrequency - spot.RXFrequency) > 0.000001;
+            if (keepFocus) logger.BlockActivate = true;
+            logger.ClickTune(slot, modeOf(spot.Mode), spot.RXFrequency, split ? spot.TXFrequency : spot.RXFrequency,
+                split ? Split.Yes : Split.No, spot.Callsign, spot.Spotter);
         }
 
         private static Mode modeOf(string mode)

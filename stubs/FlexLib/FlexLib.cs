@@ -13,7 +13,6 @@ namespace Flex.Smoothlake.FlexLib
 {
     public static class API
     {
-        public static List<Radio> RadioList = new List<Radio>();
         public static event Action<Radio> RadioAdded;
 
         /// <summary>
@@ -21,8 +20,7 @@ namespace Flex.Smoothlake.FlexLib
         /// </summary>
         public static void Init()
         {
-            Radio radio = new Radio("0000-0000-0000-0001", "Stand-in", "Stand-in radio");
-            RadioList.Add(radio);
+            Radio radio = new Radio("0000-0000-0000-0001", "Stand-in radio");
             if (RadioAdded != null) RadioAdded(radio);
         }
     }
@@ -45,26 +43,27 @@ namespace Flex.Smoothlake.FlexLib
         internal static readonly double Amplitude = Setting("FLEXSTUB_AMPLITUDE", 0.5);
 
         public string Serial { get; private set; }
-        public string Model { get; private set; }
         public string Nickname { get; private set; }
         public bool Connected { get; private set; }
         public List<Slice> SliceList = new List<Slice>();
         public List<Panadapter> PanadapterList = new List<Panadapter>();
 
         public event Action<Slice> SliceAdded;
-        public event Action<Slice> SliceRemoved;
         public event Action<Panadapter> PanadapterAdded;
+#pragma warning disable 67
+        // The stand-in radio keeps its slices and panadapters.
+        public event Action<Slice> SliceRemoved;
         public event Action<Panadapter> PanadapterRemoved;
+#pragma warning restore 67
         public event Action<Spot> SpotAdded;
         public event Action<Spot, Panadapter> SpotTriggered;
 
         private readonly List<DAXIQStream> streams = new List<DAXIQStream>();
         private Thread streamThread;
 
-        public Radio(string serial, string model, string nickname)
+        public Radio(string serial, string nickname)
         {
             Serial = serial;
-            Model = model;
             Nickname = nickname;
         }
 
@@ -93,22 +92,6 @@ namespace Flex.Smoothlake.FlexLib
                 if (SliceAdded != null) SliceAdded(slice);
             }
             return true;
-        }
-
-        public void Disconnect()
-        {
-            lock (streams) streams.Clear();
-            foreach (Slice slice in SliceList.ToArray())
-            {
-                SliceList.Remove(slice);
-                if (SliceRemoved != null) SliceRemoved(slice);
-            }
-            foreach (Panadapter pan in PanadapterList.ToArray())
-            {
-                PanadapterList.Remove(pan);
-                if (PanadapterRemoved != null) PanadapterRemoved(pan);
-            }
-            Connected = false;
         }
 
         public Slice FindSliceByIndex(int index)
