@@ -14,6 +14,7 @@ public class BridgeTests
         Assert.True(sync.TryTransaction(owner, 1, 14.025, txFreq));
         Assert.False(sync.TryTransaction(owner, 1, 14.026, txFreq));
         Assert.True(sync.IsSyncProc(owner));
+        Assert.True(sync.IsSyncProc(owner, 1, 14.025));
 
         // The other side answers through TryTransaction's done path, then steps on to Null.
         Assert.False(sync.TryTransaction(other, 1, 14.025, txFreq));

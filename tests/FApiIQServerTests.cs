@@ -133,6 +133,22 @@ public unsafe class FApiIQServerTests
     }
 
     [Fact]
+    public void BlocksBeyondOneSetWaitForTheSetAfter()
+    {
+        StartQuiet(2);
+        Block(0, 0.01f);
+        Block(1, 0.5f);
+        for (int k = 2; k <= 10; k++) Block(0, 0.01f * k);
+        for (int i = 0; i < 11; i++) Block(1, 0.5f);
+        Block(0, 0.11f);
+        Block(0, 0.12f);
+
+        Assert.Equal(3, sets.Count);
+        for (int k = 9; k <= 12; k++)
+            Assert.Equal(0.01 * k, sets[2][0][256 * (k - 9)] / Scale, 6);
+    }
+
+    [Fact]
     public void StalledReceiversPartialSetIsZeroFilled()
     {
         StartQuiet(2);

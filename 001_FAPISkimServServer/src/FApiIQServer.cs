@@ -81,7 +81,11 @@ namespace FAPISkimServServer
             public fixed float Iq7[MAX_IQ];
         }
 
-        private static FApiIQServer.Iqs iqs = new Iqs();
+        /// <summary>
+        /// Pinned for the program's life, so the pointers in iqOut stay valid through garbage
+        /// collections.
+        /// </summary>
+        private static unsafe FApiIQServer.Iqs* iqs = (Iqs*)GCHandle.Alloc(new Iqs(), GCHandleType.Pinned).AddrOfPinnedObject();
 
         public struct IqOut
         {
@@ -97,25 +101,15 @@ namespace FAPISkimServServer
                 var result = new IqOut();
                 result.pIq = new float*[8];
                 
-                fixed(float* pIq0 = FApiIQServer.iqs.Iq0)
-                fixed(float* pIq1 = FApiIQServer.iqs.Iq1)
-                fixed(float* pIq2 = FApiIQServer.iqs.Iq2)
-                fixed(float* pIq3 = FApiIQServer.iqs.Iq3)
-                fixed(float* pIq4 = FApiIQServer.iqs.Iq4)
-                fixed(float* pIq5 = FApiIQServer.iqs.Iq5)
-                fixed(float* pIq6 = FApiIQServer.iqs.Iq6)
-                fixed(float* pIq7 = FApiIQServer.iqs.Iq7)
-                {
-                    result.pIq[0] = pIq0;
-                    result.pIq[1] = pIq1;
-                    result.pIq[2] = pIq2;
-                    result.pIq[3] = pIq3;
-                    result.pIq[4] = pIq4;
-                    result.pIq[5] = pIq5;
-                    result.pIq[6] = pIq6;
-                    result.pIq[7] = pIq7;
-                    return result;
-                }
+                result.pIq[0] = FApiIQServer.iqs->Iq0;
+                result.pIq[1] = FApiIQServer.iqs->Iq1;
+                result.pIq[2] = FApiIQServer.iqs->Iq2;
+                result.pIq[3] = FApiIQServer.iqs->Iq3;
+                result.pIq[4] = FApiIQServer.iqs->Iq4;
+                result.pIq[5] = FApiIQServer.iqs->Iq5;
+                result.pIq[6] = FApiIQServer.iqs->Iq6;
+                result.pIq[7] = FApiIQServer.iqs->Iq7;
+                return result;
             }
         }
 
@@ -392,8 +386,10 @@ namespace FAPISkimServServer
                     if (buffer_count[i] > 0)
                     {
                         // Buffered blocks are scaled here rather than on arrival, because they are
-                        // stored raw. They become the first blocks of the new set.
-                        for (int j = 0; j < buffer_count[i]; j++)
+                        // stored raw. They become the first blocks of the new set; those beyond one
+                        // set move to the front of the buffer for the set after.
+                        int n = Math.Min(buffer_count[i], blocks);
+                        for (int j = 0; j < n; j++)
                         {
                             float* iqp = (float*)iqOut.pIq[i] + 256 * j;
                             for (int k = 0; k < 256; k++)
@@ -401,8 +397,11 @@ namespace FAPISkimServServer
                                 *iqp++ = buffer_blocks[i, j, k] * 2147483647.0F;
                             }
                         }
-                        block_count[i] = buffer_count[i];
-                        buffer_count[i] = 0;
+                        for (int j = n; j < buffer_count[i]; j++)
+                            for (int k = 0; k < 256; k++)
+                                buffer_blocks[i, j - n, k] = buffer_blocks[i, j, k];
+                        block_count[i] = n;
+                        buffer_count[i] -= n;
                     }
                 }
             }

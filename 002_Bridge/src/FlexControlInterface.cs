@@ -275,11 +275,11 @@ namespace Bridge
 			// The slice's own tune step is the base step whenever acceleration does not apply.
 			currentTuneStepHz = s.TuneStep;
 
-			// Acceleration turns a multi-step rotation into one step of the next larger tune step,
-			// so num_steps is reset to 1 after the step is chosen; the order matters because
-			// GetTuneStep reads the original count.
+			// Acceleration turns a multi-step frequency rotation into one step of the next larger
+			// tune step, so num_steps is reset to 1 after the step is chosen; the order matters
+			// because GetTuneStep reads the original count. Other knob functions keep the count.
 			int step_size = GetTuneStep(num_steps);
-			if(num_steps > 1 && tuningAcceleration)
+			if(num_steps > 1 && tuningAcceleration && currentKnobFunction == FlexControlKnobFunction.TuneSlice)
 				num_steps = 1;
 
 			switch (currentKnobFunction)
@@ -379,6 +379,7 @@ namespace Bridge
 			// change.
 			if (s == null) return;
 
+			lastButtonClicked = button;
 			FlexControlKnobFunction function = FlexControlKnobFunction.None;
 
 			switch (button)

@@ -458,7 +458,8 @@ namespace Bridge
                 }
                 catch (Exception)
                 {
-                    
+                    IsConnected = false;
+                    entryActiveCount = 0;
                 }
                 finally
                 {

@@ -130,7 +130,7 @@ namespace Bridge
 
         public bool IsSyncProc(Proc proc, int slot, double freq)
         {
-            if (syncProc == proc && targetTune.Equals(new Tune(slot, freq)))
+            if (syncProc == proc && targetTune.Equals(new Tune(slot, freq, targetTune.TxFreq)))
                 return true;
 
             return false;
@@ -238,35 +238,39 @@ namespace Bridge
         public bool SetNull(Proc proc)
         {
             Debug.WriteLine("## SetNull " + syncProc.ToString() + " " + proc.ToString());
-            switch (proc)
+            lock (transactionLock)
             {
-                case Proc.Radio: decrementState(ref procRadio); break;
-                case Proc.Skimmer: decrementState(ref procSkimmer); break;
-                case Proc.Logger: decrementState(ref procLogger); break;
-                case Proc.Bandmap: decrementState(ref procBandmap); break;
+                switch (proc)
+                {
+                    case Proc.Radio: decrementState(ref procRadio); break;
+                    case Proc.Skimmer: decrementState(ref procSkimmer); break;
+                    case Proc.Logger: decrementState(ref procLogger); break;
+                    case Proc.Bandmap: decrementState(ref procBandmap); break;
+                }
+                bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
+                if (done)
+                    EndTransaction();
+                return done;
             }
-            // These checks read the states outside transactionLock, so a concurrent TryTransaction
-            // can interleave with them.
-            bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
-            if (done)
-                EndTransaction();
-            return done;
         }
 
         public bool SetDone(Proc proc)
         {
             Debug.WriteLine("## SetDone " + syncProc.ToString() + " " + proc.ToString());
-            switch (proc)
+            lock (transactionLock)
             {
-                case Proc.Radio: decrementState(ref procRadio); break;
-                case Proc.Skimmer: decrementState(ref procSkimmer); break;
-                case Proc.Logger: decrementState(ref procLogger); break;
-                case Proc.Bandmap: decrementState(ref procBandmap); break;
+                switch (proc)
+                {
+                    case Proc.Radio: decrementState(ref procRadio); break;
+                    case Proc.Skimmer: decrementState(ref procSkimmer); break;
+                    case Proc.Logger: decrementState(ref procLogger); break;
+                    case Proc.Bandmap: decrementState(ref procBandmap); break;
+                }
+                bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
+                if (done) 
+                    EndTransaction();
+                return done;
             }
-            bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
-            if (done) 
-                EndTransaction();
-            return done;
         }
 
         public bool SetDone(Proc proc, int slot, double freq)
@@ -281,17 +285,20 @@ namespace Bridge
             {
                 Debug.WriteLine("## SetDone " + syncProc.ToString() + " " + slot.ToString() + " " + freq.ToString() + " TUNE OK " + proc.ToString());
             }
-            switch (proc)
+            lock (transactionLock)
             {
-                case Proc.Radio: decrementState(ref procRadio); break;
-                case Proc.Skimmer: decrementState(ref procSkimmer); break;
-                case Proc.Logger: decrementState(ref procLogger); break;
-                case Proc.Bandmap: decrementState(ref procBandmap); break;
+                switch (proc)
+                {
+                    case Proc.Radio: decrementState(ref procRadio); break;
+                    case Proc.Skimmer: decrementState(ref procSkimmer); break;
+                    case Proc.Logger: decrementState(ref procLogger); break;
+                    case Proc.Bandmap: decrementState(ref procBandmap); break;
+                }
+                bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
+                if (done) 
+                    EndTransaction();
+                return done;
             }
-            bool done = procRadio <= State.Null && procSkimmer <= State.Null && procLogger <= State.Null && procBandmap <= State.Null;
-            if (done) 
-                EndTransaction();
-            return done;
         }
 
         public void EndTransaction()
