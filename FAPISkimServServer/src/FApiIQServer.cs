@@ -5,8 +5,6 @@ using System.Reflection;
 using FlexEx;
 using System.Linq;
 
-using System.Net.Sockets;
-
 namespace FAPISkimServServer
 {
     public static class FApiIQServer
@@ -85,7 +83,7 @@ namespace FAPISkimServServer
         /// Pinned for the program's life, so the pointers in iqOut stay valid through garbage
         /// collections.
         /// </summary>
-        private static unsafe FApiIQServer.Iqs* iqs = (Iqs*)GCHandle.Alloc(new Iqs(), GCHandleType.Pinned).AddrOfPinnedObject();
+        private static unsafe Iqs* iqs = (Iqs*)GCHandle.Alloc(new Iqs(), GCHandleType.Pinned).AddrOfPinnedObject();
 
         public struct IqOut
         {
@@ -101,14 +99,14 @@ namespace FAPISkimServServer
                 var result = new IqOut();
                 result.pIq = new float*[8];
                 
-                result.pIq[0] = FApiIQServer.iqs->Iq0;
-                result.pIq[1] = FApiIQServer.iqs->Iq1;
-                result.pIq[2] = FApiIQServer.iqs->Iq2;
-                result.pIq[3] = FApiIQServer.iqs->Iq3;
-                result.pIq[4] = FApiIQServer.iqs->Iq4;
-                result.pIq[5] = FApiIQServer.iqs->Iq5;
-                result.pIq[6] = FApiIQServer.iqs->Iq6;
-                result.pIq[7] = FApiIQServer.iqs->Iq7;
+                result.pIq[0] = iqs->Iq0;
+                result.pIq[1] = iqs->Iq1;
+                result.pIq[2] = iqs->Iq2;
+                result.pIq[3] = iqs->Iq3;
+                result.pIq[4] = iqs->Iq4;
+                result.pIq[5] = iqs->Iq5;
+                result.pIq[6] = iqs->Iq6;
+                result.pIq[7] = iqs->Iq7;
                 return result;
             }
         }
@@ -120,7 +118,7 @@ namespace FAPISkimServServer
         /// <summary>
         /// 48000 / 512 = 93.75.
         /// </summary>
-        private const float BLOCKS_PER_SEC = (float)48000 / 512F;
+        private const float BLOCKS_PER_SEC = 48000F / 512F;
 
         public unsafe delegate void IqProc(
                                         int RxHandle,
@@ -145,8 +143,8 @@ namespace FAPISkimServServer
 
         private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private static int[] stream_active = new int[4];
-        private static int[] block_count = new int[4];
+        private static int[] stream_active = new int[NUM_IQ];
+        private static int[] block_count = new int[NUM_IQ];
         private static int nRx;
         private static int nRetry = 12;
         private static long err_extra = 0;
@@ -204,21 +202,9 @@ namespace FAPISkimServServer
             // Statistics are logged before being reset, because the reset below clears them for
             // the next run.
             _log.Error("nRx " + sdrSettings.RecvCount + ", nRetry " + nRetry + ", extra " + err_extra + ", missing " + err_missing + ", range " + err_range);
-            long e0 = err_receiver_extra[0];
-            long e1 = err_receiver_extra[1];
-            long e2 = err_receiver_extra[2];
-            long e3 = err_receiver_extra[3];
-            _log.Error("Ext " + e0 + ", " + e1 + ", " + e2 + ", " + e3);
-            long b0 = err_receiver_buf[0];
-            long b1 = err_receiver_buf[1];
-            long b2 = err_receiver_buf[2];
-            long b3 = err_receiver_buf[3];
-            _log.Error("Buf " + b0 + ", " + b1 + ", " + b2 + ", " + b3);
-            b0 = err_receiver_buf_max[0];
-            b1 = err_receiver_buf_max[1];
-            b2 = err_receiver_buf_max[2];
-            b3 = err_receiver_buf_max[3];
-            _log.Error("Max " + b0 + ", " + b1 + ", " + b2 + ", " + b3);
+            _log.Error("Ext " + err_receiver_extra[0] + ", " + err_receiver_extra[1] + ", " + err_receiver_extra[2] + ", " + err_receiver_extra[3]);
+            _log.Error("Buf " + err_receiver_buf[0] + ", " + err_receiver_buf[1] + ", " + err_receiver_buf[2] + ", " + err_receiver_buf[3]);
+            _log.Error("Max " + err_receiver_buf_max[0] + ", " + err_receiver_buf_max[1] + ", " + err_receiver_buf_max[2] + ", " + err_receiver_buf_max[3]);
 
             iqInterface.StopStreams();
             err_extra = 0;
@@ -227,7 +213,7 @@ namespace FAPISkimServServer
             // Clearing init and first makes the next start wait again for all receivers to deliver
             // their first block.
             init = false;
-            for(int i = 0; i < 4; i++)
+            for(int i = 0; i < NUM_IQ; i++)
             {
                 block_count[i] = 0;
                 buffer_count[i] = 0;
@@ -292,7 +278,7 @@ namespace FAPISkimServServer
                 // Post-increment: the block goes at offset 256 * (blocks already held), then the
                 // count advances. Example: the third block lands at offset 512.
                 int sio = 256 * block_count[receiver]++;
-                float* iqp = (float*)iqOut.pIq[receiver] + sio;
+                float* iqp = iqOut.pIq[receiver] + sio;
 
                 for (int i = 0; i < 256; i++)
                 {
@@ -364,7 +350,7 @@ namespace FAPISkimServServer
                             int sio = 256 * block_count[i];
                             int count = 256 * (blocks - block_count[i]);
                             ++err_missing;
-                            float* iqp = (float*)iqOut.pIq[i] + sio;
+                            float* iqp = iqOut.pIq[i] + sio;
 
                             for (int j = 0; j < count; j++)
                                 *iqp++ = 0.0F;
@@ -372,9 +358,7 @@ namespace FAPISkimServServer
                     }
                 }
 
-                IqProc pIQ = sdrSettings.callbackIqProc;
-
-                pIQ(sdrSettings.RxHandle, iqOut.pIq);
+                sdrSettings.callbackIqProc(sdrSettings.RxHandle, iqOut.pIq);
 
                 // Counts are cleared only after the host callback returns, because the callback
                 // reads the same shared arrays.
@@ -391,7 +375,7 @@ namespace FAPISkimServServer
                         int n = Math.Min(buffer_count[i], blocks);
                         for (int j = 0; j < n; j++)
                         {
-                            float* iqp = (float*)iqOut.pIq[i] + 256 * j;
+                            float* iqp = iqOut.pIq[i] + 256 * j;
                             for (int k = 0; k < 256; k++)
                             {
                                 *iqp++ = buffer_blocks[i, j, k] * 2147483647.0F;
@@ -405,7 +389,6 @@ namespace FAPISkimServServer
                     }
                 }
             }
-            return;
         }
     }
 }
