@@ -116,8 +116,6 @@ namespace Bridge
 
         public SyncMachine()
         {
-            targetTune = new Tune(-1, 0.0);
-
             transactionTimer = new Timer(Timeout);
             transactionTimer.AutoReset = false;
             transactionTimer.Elapsed += new ElapsedEventHandler(transaction_Tick);
@@ -158,8 +156,7 @@ namespace Bridge
         private bool decrementState(ref State state)
         {
             if (state > State.Null) state--;
-            bool r = state <= State.Null;
-            return r;
+            return state <= State.Null;
         }
 
         /// <summary>
