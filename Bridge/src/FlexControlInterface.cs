@@ -204,12 +204,7 @@ namespace Bridge
 
 		private void checkSliceVisible(Slice s, double freq)
 		{
-			double high = s.FilterHigh;
-			double low = s.FilterLow;
-
 			Panadapter p = s.Panadapter;
-			double center = p.CenterFreq;
-			double width = p.Bandwidth;
 
 			double st = p.CenterFreq - p.Bandwidth / 2;
 			double end = p.CenterFreq + p.Bandwidth / 2;
@@ -231,8 +226,8 @@ namespace Bridge
 			// Example: 200 kHz shown around 14.100 MHz gives limits 14.020 and 14.180 MHz.
 			double buffer = p.Bandwidth * 0.1;
 
-			double score = p.CenterFreq - p.Bandwidth / 2 + buffer;
-			double edge = p.CenterFreq + p.Bandwidth / 2 - buffer;
+			double low_edge = p.CenterFreq - p.Bandwidth / 2 + buffer;
+			double high_edge = p.CenterFreq + p.Bandwidth / 2 - buffer;
 
 
 			// An unchanged frequency never triggers an edge move.
@@ -244,7 +239,7 @@ namespace Bridge
 				if(s.RITOn)
 					lo += s.RITFreq * 1e-6;
 
-				if (lo < score)
+				if (lo < low_edge)
 					return true;
 			}
 			else if (new_freq > s.Freq)
@@ -253,7 +248,7 @@ namespace Bridge
 				if (s.RITOn)
 					hi += s.RITFreq * 1e-6;
 
-				if (hi > edge)
+				if (hi > high_edge)
 					return true;
 			}
 
