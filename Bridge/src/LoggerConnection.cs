@@ -155,7 +155,6 @@ namespace Bridge
             // Frequencies arrive in kHz-scaled units and the logger takes them times 1000, e.g.
             // 14.025 becomes 14025; the cast truncates rather than rounds.
             int iFreq = (int)(freq * 1000);
-            short seenThisContest = 0;
             isNewMult = 0;
 
             if (IsConnected)
@@ -165,9 +164,8 @@ namespace Bridge
                     probeEntry.Callsign = call;
                     // Source 3 is the same value named as the bandmap window in SendToBandmap.
                     probeEntry.SetLogFrequency(3, iFreq);
-                    isNewMult = (int)getMultiplier(probeEntry);
-                    seenThisContest = probeEntry.SeenThisContest();
-                    return seenThisContest;
+                    isNewMult = getMultiplier(probeEntry);
+                    return probeEntry.SeenThisContest();
                 }
                 catch (Exception)
                 {
@@ -443,7 +441,7 @@ namespace Bridge
                             short entryID = e1.GetEntryId();
                             // The logger numbers entries from 1; they are shifted to 0-based slots
                             // and ids outside 1..4 are ignored.
-                            if (entryID >= 1 && entryID <= 4)
+                            if (entryID >= 1 && entryID <= nEntry)
                             {
                                 entryID--;
                                 if (focusEntryID != entryID)
